@@ -26,6 +26,8 @@ namespace ODBCDataConsole
         /// </summary>
         public static void Main(string[] args)
         {
+            // Mono's System.Data lacks the ODBC metadata file that GetSchema reads, so it is served from this assembly.
+            AppDomain.CurrentDomain.ResourceResolve += (sender, e) => e.Name == "System.Data.Odbc.OdbcMetaData.xml" ? typeof(Program).Assembly : null;
             try
             {
                 string path = "";
