@@ -222,31 +222,23 @@ namespace SqlServerStandIn
             Batch(reply, (string)values[0].Value, values.Skip(2).Select(v => new SqliteParameter(v.Key, v.Value)).ToList());
         }
 
+        /// <summary>
+        /// Transaction manager requests 5 begin, 7 commit and 8 rollback, each answered by the
+        /// ENVCHANGE of the same name (8, 9 and 10) with the transaction descriptor new or old.
+        /// </summary>
         void Transaction(BinaryReader reader, BinaryWriter reply)
         {
             SkipAllHeaders(reader);
-            switch (reader.ReadUInt16())
-            {
-                case 5:
-                    Execute("BEGIN");
-                    inTransaction = true;
-                    reply.Write(new byte[] { 0xE3, 0x0B, 0x00, 0x08, 0x08 });
-                    reply.Write(1L);
-                    reply.Write((byte)0);
-                    break;
-                case 7:
-                    Execute("COMMIT");
-                    inTransaction = false;
-                    reply.Write(new byte[] { 0xE3, 0x0B, 0x00, 0x09, 0x00, 0x08 });
-                    reply.Write(1L);
-                    break;
-                case 8:
-                    Execute("ROLLBACK");
-                    inTransaction = false;
-                    reply.Write(new byte[] { 0xE3, 0x0B, 0x00, 0x0A, 0x00, 0x08 });
-                    reply.Write(1L);
-                    break;
-            }
+            ushort request = reader.ReadUInt16();
+            inTransaction = request == 5;
+            Execute(inTransaction ? "BEGIN" : request == 7 ? "COMMIT" : "ROLLBACK");
+            reply.Write(new byte[] { 0xE3, 0x0B, 0x00, (byte)(request + 3) });
+            if (!inTransaction)
+                reply.Write((byte)0);
+            reply.Write((byte)8);
+            reply.Write(1L);
+            if (inTransaction)
+                reply.Write((byte)0);
             Done(reply, 0, 0);
         }
 
