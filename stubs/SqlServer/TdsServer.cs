@@ -302,11 +302,11 @@ namespace SqlServerStandIn
                     }
                     var names = new string[reader.FieldCount];
                     var types = new TdsType[reader.FieldCount];
+                    Match max = SelectMax.Match(sql);
                     for (int i = 0; i < names.Length; i++)
                     {
                         names[i] = reader.GetName(i);
                         string declared = reader.GetDataTypeName(i);
-                        Match max = SelectMax.Match(sql);
                         if (declared == "" && max.Success)
                             declared = DeclaredType(max.Groups[2].Value, max.Groups[1].Value);
                         types[i] = declared == "" ? TdsType.FromValue(rows.Select(r => r[i]).FirstOrDefault(v => !(v is DBNull))) : TdsType.FromDeclared(declared);
