@@ -95,14 +95,14 @@ namespace ODBCDataConsole.Tests
         public void Insert_CreatesTheTableInFieldOrderThenCopiesOnlyRowsAboveThePivotalMaximum()
         {
             Execute("CREATE TABLE Orders (Id int, Customer text)", "INSERT INTO Orders VALUES (1, 'Alice')", "INSERT INTO Orders VALUES (2, 'Bob')");
-            string job = Job(Definition("Orders", "Insert", "SELECT Id, Customer FROM Orders",
+            string job = Job(Definition("Order", "Insert", "SELECT Id, Customer FROM Orders",
                 Field("Customer", 4, 2), Field("Id", 10, 1, pivotal: true)));
 
-            Assert.Contains("Insert sync method for table Orders executed successfully", Run(new[] { job }));
+            Assert.Contains("Insert sync method for table Order executed successfully", Run(new[] { job }));
             Execute("INSERT INTO Orders VALUES (3, 'Carol')");
             Run(new[] { job });
 
-            DataTable table = Read("SELECT * FROM Orders ORDER BY Id");
+            DataTable table = Read("SELECT * FROM [Order] ORDER BY Id");
             Assert.Equal(new[] { "Id", "Customer" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new[] { "1 Alice", "2 Bob", "3 Carol" }, table.Rows.Cast<DataRow>().Select(r => $"{r[0]} {r[1]}"));
         }

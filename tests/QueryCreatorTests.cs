@@ -66,7 +66,7 @@ namespace ODBCDataConsole.Tests
                 new ColumnInfo { Name = "Amount", Type = 6, Length = "10", Precision = "2" },
                 new ColumnInfo { Name = "Note", Type = 4, Length = "Max" },
             };
-            Assert.Equal("CREATE TABLE Orders (  Id int,  Amount decimal (10, 2),  Note nvarchar (Max))",
+            Assert.Equal("CREATE TABLE [Orders] (  [Id] int,  [Amount] decimal (10, 2),  [Note] nvarchar (Max))",
                 creator.CreateSqlDataTableQuery(columns, " Orders "));
         }
     }

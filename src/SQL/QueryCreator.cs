@@ -13,14 +13,14 @@ namespace ODBCDataConsole.SQL
         public string CreateSqlDataTableQuery(List<ColumnInfo> columnInfo, string tableName)
         {
             StringBuilder strBld = new StringBuilder();
-            strBld.Append("CREATE TABLE " + tableName.Trim());
+            strBld.Append("CREATE TABLE [" + tableName.Trim().Replace("]", "]]") + "]");
             strBld.Append(" ( ");
 
             foreach (var item in columnInfo)
             {
                 var dataType = SelectDataTypeForSql(item.Type, item.Length, item.Precision);
                 strBld.Append(" ");
-                strBld.Append(item.Name);
+                strBld.Append("[" + item.Name.Replace("]", "]]") + "]");
                 strBld.Append(" ");
                 strBld.Append(dataType);
                 strBld.Append(", ");

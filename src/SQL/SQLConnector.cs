@@ -83,7 +83,7 @@ namespace ODBCDataConsole.SQL
                     {
                         bulkCopy.BulkCopyTimeout = 180;
                         bulkCopy.BatchSize = 1000;
-                        bulkCopy.DestinationTableName = tableName;
+                        bulkCopy.DestinationTableName = "[" + tableName.Trim().Replace("]", "]]") + "]";
                         try
                         {
                             await bulkCopy.WriteToServerAsync(table);
@@ -109,7 +109,7 @@ namespace ODBCDataConsole.SQL
             using (SqlConnection connection = new SqlConnection(connectionString))
             {
                 await connection.OpenAsync();
-                string maxValueQuery = "SELECT MAX(" + columnName + ")" + " FROM " + tableName.Trim().ToString();
+                string maxValueQuery = "SELECT MAX([" + columnName.Replace("]", "]]") + "])" + " FROM [" + tableName.Trim().Replace("]", "]]") + "]";
                 using (SqlCommand cmd = new SqlCommand(maxValueQuery, connection))
                 {
                     result = await cmd.ExecuteScalarAsync();
