@@ -357,10 +357,9 @@ namespace ODBCDataConsole
                     // the catch below then returns false.
                     if (resultObject.GetType() == typeof(DateTime))
                     {
-                        // Dates are wrapped in # in month-first form, and Date drops the time, so
-                        // for a maximum of 2024-03-05 14:30 the condition is "Col >#03-05-2024
-                        // 00:00:00#" and rows later on that day are fetched again.
-                        pivotalCondition += "#" + Convert.ToDateTime(resultObject).Date.ToString("MM-dd-yyyy HH:mm:ss") + "#";
+                        // Dates are wrapped in # in month-first form, so for a maximum of
+                        // 2024-03-05 14:30 the condition is "Col >#03-05-2024 14:30:00#".
+                        pivotalCondition += "#" + Convert.ToDateTime(resultObject).ToString("MM-dd-yyyy HH:mm:ss") + "#";
                     }
                     else
                     {

@@ -105,6 +105,11 @@ namespace ODBCDataConsole.Tests
             DataTable table = Read("SELECT * FROM [Order] ORDER BY Id");
             Assert.Equal(new[] { "Id", "Customer" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new[] { "1 Alice", "2 Bob", "3 Carol" }, table.Rows.Cast<DataRow>().Select(r => $"{r[0]} {r[1]}"));
+
+            // A DateTime maximum keeps its time in the condition; the SQLite driver then refuses the # literal.
+            Execute("CREATE TABLE Events (Added datetime)", "INSERT INTO Events VALUES ('2024-03-05 14:30:00')");
+            Assert.Contains("Where Added >#03-05-2024 14:30:00#", Run(new[] { Job(Definition("Events", "DropCreate", "SELECT Added FROM Events", Field("Added", 5, 1)),
+                Definition("Events", "Insert", "SELECT Added FROM Events", Field("Added", 5, 1, pivotal: true))) }));
         }
 
         [Fact]
