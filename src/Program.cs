@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Odbc;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -363,7 +364,7 @@ namespace ODBCDataConsole
                     }
                     else
                     {
-                        pivotalCondition += resultObject is null ? null : resultObject.ToString();
+                        pivotalCondition += resultObject is null ? null : Convert.ToString(resultObject, CultureInfo.InvariantCulture);
                     }
 
                     // The condition is appended with a plain " Where ", so the configured Select

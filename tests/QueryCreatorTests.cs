@@ -2,6 +2,7 @@ using ODBCDataConsole.Model;
 using ODBCDataConsole.SQL;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Xunit;
 
 namespace ODBCDataConsole.Tests
@@ -68,6 +69,16 @@ namespace ODBCDataConsole.Tests
             };
             Assert.Equal("CREATE TABLE [Orders] (  [Id] int,  [Amount] decimal (10, 2),  [Note] nvarchar (Max))",
                 creator.CreateSqlDataTableQuery(columns, " Orders "));
+        }
+
+        [Fact]
+        public void InsertDataQueryforAllTableSchema_FormatsEachValueByItsOwnColumnAndANullAsNull()
+        {
+            var columns = typeof(DataReaderSchemaInfo).GetProperties().Select(p => new ColumnInfo { Name = p.Name, Type = p.Name == "RecordCount" ? 10 : 4, Length = "Max" }).ToList();
+            string query = creator.InsertDataQueryforAllTableSchema("SchemaInfo", columns, new List<DataReaderSchemaInfo> { new DataReaderSchemaInfo { BaseTableName = "Orders", RecordCount = 3 } });
+
+            Assert.Contains("VALUES('Orders',NULL,", query);
+            Assert.EndsWith(",3)", query);
         }
     }
 }

@@ -2,6 +2,7 @@ using ODBCDataConsole.Model;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -53,7 +54,7 @@ namespace ODBCDataConsole.SQL
                 List<string> propertyvalue = new List<string>();
                 foreach (var prop in props)
                 {
-                    var dataType = schemacolumnInfo.FirstOrDefault();
+                    var dataType = schemacolumnInfo.FirstOrDefault(c => c.Name == prop.Name) ?? new ColumnInfo();
                     var selectedDataType = SelectDataTypeForSql(dataType.Type, dataType.Length, dataType.Precision);
                     object curentPropValue = type.GetProperty(prop.Name).GetValue(item, null);
 
@@ -65,7 +66,7 @@ namespace ODBCDataConsole.SQL
                             var stringvalue = curentPropValue.ToString().Trim();
                             if (stringvalue.Contains("'"))
                             {
-                                stringvalue = stringvalue.Replace("'", " ");
+                                stringvalue = stringvalue.Replace("'", "''");
                             }
                             propertyvalue.Add("'" + stringvalue + "'");
                         }
@@ -80,12 +81,12 @@ namespace ODBCDataConsole.SQL
                             propertyvalue.Add("'" + dateValue.Replace("'", "''") + "'");
                         }
                         else if (IsNumericValue(curentPropValue))
-                            propertyvalue.Add(curentPropValue.ToString());
+                            propertyvalue.Add(Convert.ToString(curentPropValue, CultureInfo.InvariantCulture));
                         else
                             propertyvalue.Add("'" + curentPropValue.ToString().Replace("'", "''") + "'");
                     }
                     else
-                        propertyvalue.Add("' '");
+                        propertyvalue.Add("NULL");
 
                 }
                 Items.Add("(" + string.Join(",", propertyvalue) + ")");
