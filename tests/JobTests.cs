@@ -5,6 +5,8 @@ using System.Data.Odbc;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 namespace ODBCDataConsole.Tests
@@ -17,7 +19,7 @@ namespace ODBCDataConsole.Tests
     {
         static readonly string LogPath = $"{Path.GetTempPath()}\\Synch.log";
         readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-        readonly string destination;
+        string destination;
 
         public JobTests()
         {
@@ -152,16 +154,27 @@ namespace ODBCDataConsole.Tests
         [Fact]
         public void FailedDefinitionIsLoggedAndUnknownMethodSkipped_TheNextDefinitionsStillRun()
         {
-            Execute("CREATE TABLE Products (Code int)", "INSERT INTO Products VALUES (10)");
+            Execute("CREATE TABLE Products (Code int)", "INSERT INTO Products VALUES (10)", "CREATE TABLE Bad (Code text)", "INSERT INTO Bad VALUES ('ten')");
             string log = Run(new[] { Job(
                 Definition("Missing", "Insert", "SELECT Code FROM Missing", Field("Code", 10, 1)),
+                Definition("Bad", "DropCreate", "SELECT Code FROM Bad", Field("Code", 10, 1)),
                 Definition("Other", "Copy", "SELECT Code FROM Products", Field("Code", 10, 1)),
                 Definition("Products", "DropCreate", "SELECT Code FROM Products", Field("Code", 10, 1))) });
 
             Assert.Contains("Failed to insert data : Missing", log);
+            Assert.Contains("Failed to drop create data : Bad", log);
             Assert.Contains("Processing sync method : Copy", log);
             Assert.DoesNotContain("Processing table : Other", log);
             Assert.Contains("DropCreate sync method for table Products executed successfully", log);
+
+            // An unreachable destination is a failure with its reason, not a missing table to create.
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            destination = $"Data Source=127.0.0.1,{((IPEndPoint)closed.LocalEndpoint).Port};Connect Timeout=1;User ID=sa;Password=StandIn1";
+            closed.Stop();
+            log = Run(new[] { Job(Definition("Schema", "GetSchema", "")) });
+            Assert.Contains("Failed to insert database schema to destination sql table", log);
+            Assert.DoesNotContain("Failed to create", log);
         }
     }
 }

@@ -28,7 +28,7 @@ namespace ODBCDataConsole.SQL
             }
             catch (Exception)
             {
-                return false;
+                throw;
             }
             finally
             {
@@ -93,7 +93,7 @@ namespace ODBCDataConsole.SQL
                         }
                         catch (Exception)
                         {
-                            return result;
+                            throw;
                         }
                         finally
                         {
