@@ -83,6 +83,7 @@ namespace ODBCDataConsole.Tests
         {
             Execute("CREATE TABLE Orders (Id int, Customer text, Amount decimal(10, 2))",
                 "CREATE TABLE Products (Code int, Name text)",
+                "CREATE TABLE RatesFromBank (Rate real)",
                 "CREATE VIEW BigOrders AS SELECT Id FROM Orders");
             string job = Job(Definition("Schema", "GetSchema", ""));
 
@@ -90,7 +91,7 @@ namespace ODBCDataConsole.Tests
             Run(new[] { job });
 
             var rows = Read("SELECT BaseTableName, ColumnName FROM SchemaInfo").Rows.Cast<DataRow>().Select(r => $"{r[0]}.{r[1]}");
-            Assert.Equal(new[] { "Orders.Amount", "Orders.Customer", "Orders.Id", "Products.Code", "Products.Name" }, rows.OrderBy(r => r));
+            Assert.Equal(new[] { "Orders.Amount", "Orders.Customer", "Orders.Id", "Products.Code", "Products.Name", "RatesFromBank.Rate" }, rows.OrderBy(r => r));
         }
 
         [Fact]

@@ -19,6 +19,8 @@ namespace ODBCDataConsole.Tests
             Assert.Equal(new[] { "Id", "Name" }, columns);
             Assert.True(QueryCreator.GetTableName("SELECT Id, Name FROM Orders", out string table));
             Assert.Equal("Orders", table);
+            Assert.True(QueryCreator.GetTableName("SELECT Id FROM Orders WHERE Id > 1", out table));
+            Assert.Equal("Orders", table);
         }
 
         [Fact]

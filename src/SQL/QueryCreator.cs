@@ -195,10 +195,14 @@ namespace ODBCDataConsole.SQL
             bool result = false;
             try
             {
-                string FROM = "FROM";
-                int start = queryString.ToUpper().LastIndexOf(FROM) + FROM.Length;
-                tableName = queryString.Substring(start).Trim();
-                result = true;
+                string FROM = " FROM ";
+                int start = queryString.ToUpper().LastIndexOf(FROM);
+                if (start >= 0)
+                {
+                    // Only the first word after FROM names the table; a WHERE or ORDER clause follows it.
+                    tableName = queryString.Substring(start + FROM.Length).Trim().Split()[0];
+                    result = true;
+                }
             }
             catch (Exception)
             {
