@@ -34,7 +34,10 @@ namespace ODBCDataConsole.ODBC
                         cmd.CommandType = CommandType.Text;
                         // KeyInfo asks the driver for base table and key columns, which fill
                         // BaseTableName and IsKey.
-                        schemaTable = cmd.ExecuteReader(CommandBehavior.KeyInfo).GetSchemaTable();
+                        using (OdbcDataReader reader = cmd.ExecuteReader(CommandBehavior.KeyInfo))
+                        {
+                            schemaTable = reader.GetSchemaTable();
+                        }
 
                         //get all columnname from the query
                         List<string> columns = new List<string>() { };
