@@ -2,6 +2,7 @@ using ODBCDataConsole.Model;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -14,14 +15,15 @@ namespace ODBCDataConsole.SQL
         public string CreateSqlDataTableQuery(List<ColumnInfo> columnInfo, string tableName)
         {
             StringBuilder strBld = new StringBuilder();
-            strBld.Append("CREATE TABLE [" + tableName.Trim().Replace("]", "]]") + "]");
+            SqlCommandBuilder quoter = new SqlCommandBuilder();
+            strBld.Append("CREATE TABLE " + quoter.QuoteIdentifier(tableName.Trim()));
             strBld.Append(" ( ");
 
             foreach (var item in columnInfo)
             {
                 var dataType = SelectDataTypeForSql(item.Type, item.Length, item.Precision);
                 strBld.Append(" ");
-                strBld.Append("[" + item.Name.Replace("]", "]]") + "]");
+                strBld.Append(quoter.QuoteIdentifier(item.Name));
                 strBld.Append(" ");
                 strBld.Append(dataType);
                 strBld.Append(", ");

@@ -83,7 +83,7 @@ namespace ODBCDataConsole.SQL
                     {
                         bulkCopy.BulkCopyTimeout = 180;
                         bulkCopy.BatchSize = 1000;
-                        bulkCopy.DestinationTableName = "[" + tableName.Trim().Replace("]", "]]") + "]";
+                        bulkCopy.DestinationTableName = new SqlCommandBuilder().QuoteIdentifier(tableName.Trim());
                         try
                         {
                             await bulkCopy.WriteToServerAsync(table);
@@ -109,7 +109,8 @@ namespace ODBCDataConsole.SQL
             using (SqlConnection connection = new SqlConnection(connectionString))
             {
                 await connection.OpenAsync();
-                string maxValueQuery = "SELECT MAX([" + columnName.Replace("]", "]]") + "])" + " FROM [" + tableName.Trim().Replace("]", "]]") + "]";
+                SqlCommandBuilder quoter = new SqlCommandBuilder();
+                string maxValueQuery = "SELECT MAX(" + quoter.QuoteIdentifier(columnName) + ")" + " FROM " + quoter.QuoteIdentifier(tableName.Trim());
                 using (SqlCommand cmd = new SqlCommand(maxValueQuery, connection))
                 {
                     result = await cmd.ExecuteScalarAsync();
