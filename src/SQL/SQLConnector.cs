@@ -26,10 +26,6 @@ namespace ODBCDataConsole.SQL
                     return anyRow;
                 }
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 if (!(connection is null))
@@ -90,10 +86,6 @@ namespace ODBCDataConsole.SQL
                             transaction.Commit();
                             result = true;
                             return result;
-                        }
-                        catch (Exception)
-                        {
-                            throw;
                         }
                         finally
                         {
