@@ -137,7 +137,7 @@ namespace ODBCDataConsole
             OdbcConnection dataConnection = null;
             ODBCConnector odbcConnector = new ODBCConnector();
             SQLConnector sqlConnector = new SQLConnector();
-            QueryCreator queryConnector = new QueryCreator();
+            QueryCreator queryCreator = new QueryCreator();
             List<ODBCAlltableSchemaInfo> allTableSchemaInfo = new List<ODBCAlltableSchemaInfo>() { };
 
             try
@@ -230,7 +230,7 @@ namespace ODBCDataConsole
                         if (!await sqlConnector.CheckDataTableinSql(destinationConnectionString, schemaTableName))
                         {
                             //schema table do not exit, create schema table
-                            string createSchemaQuery = queryConnector.CreateSqlDataTableQuery(schemaColumnInfo, schemaTableName);
+                            string createSchemaQuery = queryCreator.CreateSqlDataTableQuery(schemaColumnInfo, schemaTableName);
                             WriteLog("Synch.log", createSchemaQuery.ToString());
                             if (createSchemaQuery != null)
                             {
@@ -247,7 +247,7 @@ namespace ODBCDataConsole
                         // identifies what to replace.
                         string conditionValue = responseSchema.Data.FirstOrDefault().BaseTableName;
 
-                        string deleteSchemaRecordQuery = queryConnector.DeleteSqlDataQuery(schemaTableName, pivotalColumn, conditionValue, sourceConnectionString);
+                        string deleteSchemaRecordQuery = queryCreator.DeleteSqlDataQuery(schemaTableName, pivotalColumn, conditionValue, sourceConnectionString);
                         WriteLog("Synch.log", deleteSchemaRecordQuery.ToString());
                         if (!String.IsNullOrEmpty(deleteSchemaRecordQuery))
                         {
@@ -261,7 +261,7 @@ namespace ODBCDataConsole
                             }
 
                             //insert schema information into destination table
-                            string insertQuery = queryConnector.InsertDataQueryforAllTableSchema(schemaTableName, schemaColumnInfo, responseSchema.Data);
+                            string insertQuery = queryCreator.InsertDataQueryforAllTableSchema(schemaTableName, schemaColumnInfo, responseSchema.Data);
                             WriteLog("Synch.log", insertQuery.ToString());
                             if (insertQuery != null)
                             {
@@ -302,7 +302,7 @@ namespace ODBCDataConsole
             bool result = false;
             ODBCConnector odbcConnector = new ODBCConnector();
             SQLConnector sqlConnector = new SQLConnector();
-            QueryCreator queryConnector = new QueryCreator();
+            QueryCreator queryCreator = new QueryCreator();
 
             try
             {
@@ -321,7 +321,7 @@ namespace ODBCDataConsole
                         column.Precision = field.Len2;
                         schemaColumnInfo.Add(column);
                     }
-                    string createQuery = queryConnector.CreateSqlDataTableQuery(schemaColumnInfo, definition.Name);
+                    string createQuery = queryCreator.CreateSqlDataTableQuery(schemaColumnInfo, definition.Name);
                     WriteLog("Synch.log", createQuery.ToString());
                     if (!String.IsNullOrEmpty(createQuery))
                     {
@@ -344,7 +344,7 @@ namespace ODBCDataConsole
 
                     // Maps the field's numeric type code to a CLR type so GetMaxData can be called
                     // with that generic argument through reflection.
-                    queryConnector.SelectPropertyType(pivotalColumn.Type, out selectType);
+                    queryCreator.SelectPropertyType(pivotalColumn.Type, out selectType);
 
                     var methodGetMaxData = typeof(SQLConnector).GetMethod("GetMaxData").MakeGenericMethod(selectType);
                     var awaitable = (Task)methodGetMaxData.Invoke(sqlConnector, new object[] { destinationConnectionString, definition.Name, selectColumn });
@@ -399,7 +399,7 @@ namespace ODBCDataConsole
             bool result = false;
             ODBCConnector odbcConnector = new ODBCConnector();
             SQLConnector sqlConnector = new SQLConnector();
-            QueryCreator queryConnector = new QueryCreator();
+            QueryCreator queryCreator = new QueryCreator();
             try
             {
                 // Quotes are doubled in the string literal and closing brackets doubled in the
@@ -426,7 +426,7 @@ namespace ODBCDataConsole
                     schemaColumnInfo.Add(column);
                 }
 
-                string createQuery = queryConnector.CreateSqlDataTableQuery(schemaColumnInfo, definition.Name);
+                string createQuery = queryCreator.CreateSqlDataTableQuery(schemaColumnInfo, definition.Name);
                 WriteLog("Synch.log", createQuery.ToString());
                 // An empty create query skips creation, and the bulk load then runs against a
                 // table that was just dropped.
