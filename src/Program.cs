@@ -231,12 +231,12 @@ namespace ODBCDataConsole
                         {
                             //schema table do not exit, create schema table
                             string createSchemaQuery = queryCreator.CreateSqlDataTableQuery(schemaColumnInfo, schemaTableName);
-                            WriteLog("Synch.log", createSchemaQuery.ToString());
+                            WriteLog("Synch.log", createSchemaQuery);
                             if (createSchemaQuery != null)
                             {
                                 if (!await sqlConnector.ExcecuteSqlQuery(destinationConnectionString, createSchemaQuery))
                                 {
-                                    WriteLog("Synch.log", $"Failed to create schema table in destination table"); ;
+                                    WriteLog("Synch.log", $"Failed to create schema table in destination table");
                                     continue;
                                 }
                             }
@@ -248,13 +248,13 @@ namespace ODBCDataConsole
                         string conditionValue = responseSchema.Data.FirstOrDefault().BaseTableName;
 
                         string deleteSchemaRecordQuery = queryCreator.DeleteSqlDataQuery(schemaTableName, pivotalColumn, conditionValue, sourceConnectionString);
-                        WriteLog("Synch.log", deleteSchemaRecordQuery.ToString());
+                        WriteLog("Synch.log", deleteSchemaRecordQuery);
                         if (!String.IsNullOrEmpty(deleteSchemaRecordQuery))
                         {
                             // A failed delete is only logged, and the insert still runs, which can
                             // leave duplicate rows for that table.
                             var resultResponse = await sqlConnector.ExcecuteSqlQuery(destinationConnectionString, deleteSchemaRecordQuery);
-                            WriteLog("Synch.log", deleteSchemaRecordQuery.ToString());
+                            WriteLog("Synch.log", deleteSchemaRecordQuery);
                             if (!resultResponse)
                             {
                                 WriteLog("Synch.log", $"Failed to delete schema information for table {conditionValue} from destination table");
@@ -262,7 +262,7 @@ namespace ODBCDataConsole
 
                             //insert schema information into destination table
                             string insertQuery = queryCreator.InsertDataQueryforAllTableSchema(schemaTableName, schemaColumnInfo, responseSchema.Data);
-                            WriteLog("Synch.log", insertQuery.ToString());
+                            WriteLog("Synch.log", insertQuery);
                             if (insertQuery != null)
                             {
                                 var insertResultResponse = await sqlConnector.ExcecuteSqlQuery(destinationConnectionString, insertQuery);
@@ -322,7 +322,7 @@ namespace ODBCDataConsole
                         schemaColumnInfo.Add(column);
                     }
                     string createQuery = queryCreator.CreateSqlDataTableQuery(schemaColumnInfo, definition.Name);
-                    WriteLog("Synch.log", createQuery.ToString());
+                    WriteLog("Synch.log", createQuery);
                     if (!String.IsNullOrEmpty(createQuery))
                     {
                         var resultResponse = await sqlConnector.ExcecuteSqlQuery(destinationConnectionString, createQuery);
@@ -427,7 +427,7 @@ namespace ODBCDataConsole
                 }
 
                 string createQuery = queryCreator.CreateSqlDataTableQuery(schemaColumnInfo, definition.Name);
-                WriteLog("Synch.log", createQuery.ToString());
+                WriteLog("Synch.log", createQuery);
                 // An empty create query skips creation, and the bulk load then runs against a
                 // table that was just dropped.
                 if (!String.IsNullOrEmpty(createQuery))
@@ -442,7 +442,7 @@ namespace ODBCDataConsole
 
                 //get datatable from ODBC
                 var table = await odbcConnector.QueryData(sourceConnectionString, definition.Select);
-                WriteLog("Synch.log", definition.Select.ToString());
+                WriteLog("Synch.log", definition.Select);
                 WriteLog("Synch.log", $"{table.Rows.Count} Records returned from {definition.Name}");
 
                 await sqlConnector.InsertDataBySqlbulk(destinationConnectionString, definition.Name, table);
