@@ -364,7 +364,7 @@ namespace ODBCDataConsole
                     }
                     else
                     {
-                        pivotalCondition += resultObject is null ? null : Convert.ToString(resultObject, CultureInfo.InvariantCulture);
+                        pivotalCondition += Convert.ToString(resultObject, CultureInfo.InvariantCulture);
                     }
 
                     // The condition is appended with a plain " Where ", so the configured Select
