@@ -167,15 +167,15 @@ namespace ODBCDataConsole.SQL
                 columns = new List<string>();
             }
             //FIND COLUMN NAMES
-            string select1 = "SELECT ";
-            string select2 = " FROM ";
+            string selectKeyword = "SELECT ";
+            string fromKeyword = " FROM ";
 
-            if ((queryString.ToUpper().Contains(select1)) && (queryString.ToUpper().Contains(select2)))
+            if ((queryString.ToUpper().Contains(selectKeyword)) && (queryString.ToUpper().Contains(fromKeyword)))
             {
                 try
                 {
-                    int start = queryString.ToUpper().IndexOf(select1, 0) + select1.Length;
-                    int end = queryString.ToUpper().LastIndexOf(select2);
+                    int start = queryString.ToUpper().IndexOf(selectKeyword, 0) + selectKeyword.Length;
+                    int end = queryString.ToUpper().LastIndexOf(fromKeyword);
 
                     foreach (string s in queryString.Substring(start, end - start).Split(','))
                     {
