@@ -56,8 +56,8 @@ namespace ODBCDataConsole.SQL
                 List<string> propertyvalue = new List<string>();
                 foreach (var prop in props)
                 {
-                    var dataType = schemacolumnInfo.FirstOrDefault(c => c.Name == prop.Name) ?? new ColumnInfo();
-                    var selectedDataType = SelectDataTypeForSql(dataType.Type, dataType.Length, dataType.Precision);
+                    var column = schemacolumnInfo.FirstOrDefault(c => c.Name == prop.Name) ?? new ColumnInfo();
+                    var selectedDataType = SelectDataTypeForSql(column.Type, column.Length, column.Precision);
                     object curentPropValue = type.GetProperty(prop.Name).GetValue(item, null);
 
                     // check if value is not null
