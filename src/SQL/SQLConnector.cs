@@ -22,8 +22,7 @@ namespace ODBCDataConsole.SQL
 
                     SqlDataReader reader = await cmd.ExecuteReaderAsync();
 
-                    bool anyRow = reader.HasRows;
-                    return anyRow;
+                    return reader.HasRows;
                 }
             }
             finally
